@@ -19,9 +19,8 @@ namespace WorkBuddyRepair
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            // The process ends only through an explicit Shutdown call, so closing windows alone
-            // never ends it and control never returns to Main's cleanup after Run until Shutdown
-            // is called.
+            // The process ends only through an explicit Shutdown call; MainWindow.OnClosed makes
+            // it, so closing the window ends the app and control returns to Main's cleanup.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             // The context must be set on StartupContext before Run, since OnStartup reads it here
             // to build the window.
@@ -81,7 +80,7 @@ namespace WorkBuddyRepair
             app.Run();
 
             // Runs only after the app's Run returns, which requires an explicit Shutdown given the
-            // shutdown mode set in OnStartup.
+            // shutdown mode set in OnStartup; closing the window makes it.
             TelemetryWriter.Flush();
             AuditLogger.Info("helper.exit");
             AuditLogger.Shutdown();

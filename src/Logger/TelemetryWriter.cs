@@ -120,8 +120,7 @@ namespace WorkBuddyRepair.Logger
                 // would target the same name and the later write replaces the earlier file.
                 var epochMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 var path = Path.Combine(_pendingDir, $"repair-{epochMs}.json");
-                // Encoding.UTF8 writes a byte-order mark at the start of the file.
-                File.WriteAllText(path, json, System.Text.Encoding.UTF8);
+                File.WriteAllText(path, json, new System.Text.UTF8Encoding(false));
                 AuditLogger.Info($"telemetry.flushed: {_events.Count} events → {path}");
             }
             catch (Exception ex)
