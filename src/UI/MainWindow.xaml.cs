@@ -573,6 +573,7 @@ namespace WorkBuddyRepair.UI
                         // This must be set before SetPhase(Success) because the banner, content
                         // and footer all branch on it.
                         _requiresReboot = result.RequiresReboot;
+                        _nonAsciiWasFixed = _issues.Any(i => i.Kind == IssueKind.NonAsciiPath);
 
                         foreach (var fatal in _issues.Where(i => i.Severity == "fatal"))
                         {
@@ -678,6 +679,7 @@ namespace WorkBuddyRepair.UI
             _relaunchCts?.Dispose();
             _relaunchCts = null;
             base.OnClosed(e);
+            Application.Current.Shutdown();
         }
 
         private void MaybeRelaunchMainApp(bool killExisting = false)
@@ -691,6 +693,12 @@ namespace WorkBuddyRepair.UI
 
             var baseDir = AppContext.BaseDirectory;
             string exe = null;
+            // After a non-ASCII path fix the main app is started through launcher.exe, looked
+            // for in the same two folders; without one the main exe is used.
+            if (_nonAsciiWasFixed)
+                exe = new[] { "..", System.IO.Path.Combine("..", "..") }
+                    .Select(rel => System.IO.Path.GetFullPath(System.IO.Path.Combine(baseDir, rel, "launcher.exe")))
+                    .FirstOrDefault(File.Exists);
 
             // repair 工具部署在 WorkBuddy/repair/ 下，主程序 WorkBuddy.exe 在上级目录。
             if (exe == null)
@@ -742,8 +750,7 @@ namespace WorkBuddyRepair.UI
                     WorkingDirectory = System.IO.Path.GetDirectoryName(exe),
                 });
                 AuditLogger.Info("relaunch.success", new { target = exe, count = relaunchCount });
-                // _nonAsciiWasFixed is never set in this window, so the label here always stays
-                // "workbuddy".
+                // _nonAsciiWasFixed is set when the repaired issues held a non-ASCII path issue.
                 TelemetryWriter.RecordRelaunch(_nonAsciiWasFixed ? "launcher" : "workbuddy", true);
             }
             catch (Exception ex)
