@@ -25,8 +25,8 @@ namespace WorkBuddyRepair.Logger
         /// </summary>
         private static readonly string _sessionId = Guid.NewGuid().ToString("N");
         /// <summary>
-        /// Not synchronized: recording from several threads at once is unsupported. Flush does not
-        /// clear it, so a second Flush writes every event again.
+        /// Not synchronized: recording from several threads at once is unsupported. A successful
+        /// Flush clears it, so each file holds only the events recorded since the last one.
         /// </summary>
         private static readonly List<TelemetryEvent> _events = new List<TelemetryEvent>();
         private static string? _pendingDir;
@@ -122,6 +122,7 @@ namespace WorkBuddyRepair.Logger
                 var path = Path.Combine(_pendingDir, $"repair-{epochMs}.json");
                 File.WriteAllText(path, json, new System.Text.UTF8Encoding(false));
                 AuditLogger.Info($"telemetry.flushed: {_events.Count} events → {path}");
+                _events.Clear();
             }
             catch (Exception ex)
             {

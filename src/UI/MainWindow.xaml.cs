@@ -60,10 +60,9 @@ namespace WorkBuddyRepair.UI
             AuditLogger.Info("model.scan.start");
 
             RepairIssue[] merged;
+            var scanned = new List<RepairIssue>();
             try
             {
-                var scanned = new List<RepairIssue>();
-
                 // Before repair the probe runs without privilege. After a successful repair it
                 // runs with privilege.
                 var nd = NullDeviceScanner.Scan(probeWithPrivilege: false);
@@ -81,9 +80,9 @@ namespace WorkBuddyRepair.UI
             catch (Exception ex)
             {
                 AuditLogger.Error("model.scan.exception: " + ex.GetType().Name + ": " + ex.Message);
-                // If any scanner throws, the result falls back to the context issues alone, so
-                // issues found by scanners that already succeeded are lost too.
-                merged = _context.Issues.ToList().ToArray();
+                // If a scanner throws, the issues found by the scanners before it are still merged
+                // with the context issues.
+                merged = MergeIssues(_context.Issues, scanned.ToArray());
             }
 
             // InvokeAsync is needed because _issues and the controls belong to the UI thread while
@@ -541,9 +540,13 @@ namespace WorkBuddyRepair.UI
 
             Task.Run(() =>
             {
-                // Non-ASCII path issues are never sent to the elevated batch. If they are the only
-                // issues, repair counts as an immediate success with no UAC prompt.
-                var elevatedIssues = _issues.Where(i => i.Kind != IssueKind.NonAsciiPath).ToArray();
+                // Non-ASCII path issues are never sent to the elevated batch, nor are the disk space,
+                // network and unpacked-archive issues it cannot fix. If no issue is left for it,
+                // repair counts as an immediate success with no UAC prompt.
+                var elevatedIssues = _issues.Where(i => i.Kind != IssueKind.NonAsciiPath
+                                                     && i.Kind != IssueKind.DiskSpace
+                                                     && i.Kind != IssueKind.Network
+                                                     && i.Kind != IssueKind.AsarUnpacked).ToArray();
                 RepairResult result;
                 if (elevatedIssues.Length > 0)
                 {
@@ -587,7 +590,7 @@ namespace WorkBuddyRepair.UI
                         // blocked while they run.
                         var nd = NullDeviceScanner.Scan(probeWithPrivilege: true);
                         if (nd != null) rescan.Add(nd);
-                        rescan.AddRange(DirectoryScanner.ScanAll(isPostRepairVerify: false));
+                        rescan.AddRange(DirectoryScanner.ScanAll(isPostRepairVerify: true));
                         var ai = AppIntegrityScanner.Scan();
                         if (ai != null) rescan.Add(ai);
 
