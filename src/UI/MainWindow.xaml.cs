@@ -34,10 +34,12 @@ namespace WorkBuddyRepair.UI
         /// so they never count as actionable. If these are the only issues, the primary button
         /// becomes reinstall instead of repair.
         /// </summary>
-        private bool HasActionableIssues =>
-            _issues.Any(i => i.Kind != IssueKind.DiskSpace
-                          && i.Kind != IssueKind.Network
-                          && i.Kind != IssueKind.AsarUnpacked);
+        private bool HasActionableIssues => _issues.Any(IsBatchFixable);
+
+        private static bool IsBatchFixable(RepairIssue i) =>
+            i.Kind != IssueKind.DiskSpace
+            && i.Kind != IssueKind.Network
+            && i.Kind != IssueKind.AsarUnpacked;
 
         /// <summary>
         /// The window is not shown here. RunScanAndMaybeShow decides whether to show it or to shut
@@ -543,10 +545,7 @@ namespace WorkBuddyRepair.UI
                 // Non-ASCII path issues are never sent to the elevated batch, nor are the disk space,
                 // network and unpacked-archive issues it cannot fix. If no issue is left for it,
                 // repair counts as an immediate success with no UAC prompt.
-                var elevatedIssues = _issues.Where(i => i.Kind != IssueKind.NonAsciiPath
-                                                     && i.Kind != IssueKind.DiskSpace
-                                                     && i.Kind != IssueKind.Network
-                                                     && i.Kind != IssueKind.AsarUnpacked).ToArray();
+                var elevatedIssues = _issues.Where(i => i.Kind != IssueKind.NonAsciiPath && IsBatchFixable(i)).ToArray();
                 RepairResult result;
                 if (elevatedIssues.Length > 0)
                 {
