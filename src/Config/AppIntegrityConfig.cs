@@ -2,7 +2,7 @@ namespace WorkBuddyRepair.Config
 {
     /// <summary>
     /// App 完整性校验配置。
-    /// 来源：metadata/app-integrity-checks.json v1.1（fix.md §13.2）
+    /// 来源：metadata/app-integrity-checks.json v1.1
     /// </summary>
     public sealed record AppIntegrityEntry(
         string Path,

@@ -3,7 +3,7 @@ using System;
 namespace WorkBuddyRepair.Config
 {
     /// <summary>
-    /// CorpHealth 修复权限契约（C2 补充）：明确每个目录的修复动作类型
+    /// CorpHealth 修复权限契约：明确每个目录的修复动作类型
     /// </summary>
     public sealed record DirRepairPolicy(
         bool Mkdir,
@@ -12,7 +12,7 @@ namespace WorkBuddyRepair.Config
 
     /// <summary>
     /// 目录级检测配置条目。
-    /// 来源：cep/main.js v4.3.1 corpCheckDirAccess 规则表 + CorpHealth docs/11 C2
+    /// 来源：cep/main.js v4.3.1 corpCheckDirAccess 规则表
     /// </summary>
     public sealed record DirPolicyEntry(
         string Kind,
@@ -88,7 +88,7 @@ namespace WorkBuddyRepair.Config
                     DirEntryType.Dir, "fatal", false, false,
                     new DirRepairPolicy(true, @"(OI)(CI)F", false),
                     "日志目录，不影响 SingletonLock"),
-                // SQLite DB（fix.md §9.4）
+                // SQLite DB
                 new DirPolicyEntry(
                     "workbuddy-db", workbuddyConfigDir + @"\workbuddy.db",
                     DirEntryType.File, "fatal", false, true,

@@ -7,7 +7,7 @@ using Newtonsoft.Json.Serialization;
 namespace WorkBuddyRepair.Logger
 {
     /// <summary>
-    /// 遥测写盘器（fix.md §13.3 / §18.4）：
+    /// 遥测写盘器：
     /// - 写入路径：%USERPROFILE%\.workbuddy\pending-telemetry\repair-<epochMs>.json
     /// - JSON 字段 camelCase（source / platform / appVersion / sessionId / events）
     /// - event.name = "repair_helper.issue_found" / "repair_helper.repair_result" /

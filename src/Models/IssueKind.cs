@@ -2,7 +2,7 @@ namespace WorkBuddyRepair.Models
 {
     /// <summary>
     /// 异常类型枚举。值来源：cep/main.js DetectorRegistry。
-    /// 所有问题都转化为这一个 ScanIssue.Kind 结构，前端单链渲染。
+    /// 所有问题都转化为这一个 RepairIssue.Kind 结构，前端单链渲染。
     /// </summary>
     public enum IssueKind
     {

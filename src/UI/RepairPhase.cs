@@ -2,7 +2,7 @@ namespace WorkBuddyRepair.UI
 {
     /// <summary>
     /// 修复阶段状态机。窗口生命周期就是一个扫描周期，不做跨窗口状态保留。
-    /// 来源：fix.md §7.2（Scanning → Idle → Repairing → Success/Failure/Cancelled → Idle/Success）
+    /// 状态流转：Scanning → Idle → Repairing → Success/Failure/Cancelled → Idle/Success
     /// </summary>
     public enum RepairPhase
     {
