@@ -24,8 +24,7 @@ namespace WorkBuddyRepair
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             // The context must be set on StartupContext before Run, since OnStartup reads it here
             // to build the window.
-            var window = new MainWindow(StartupContext);
-            MainWindow = window;
+            MainWindow = new MainWindow(StartupContext);
         }
     }
 
@@ -38,13 +37,13 @@ namespace WorkBuddyRepair
             var appVersion = ResolveAppVersion();
             TelemetryWriter.Initialize(appVersion);
             var configDirEnv = Environment.GetEnvironmentVariable("WORKBUDDY_CONFIG_DIR") ?? "(not set)";
-            AuditLogger.Info($"helper.start", new { pid = Process.GetCurrentProcess().Id, args = args.Length, appVersion, configDirEnv });
+            AuditLogger.Info("helper.start", new { pid = Process.GetCurrentProcess().Id, args = args.Length, appVersion, configDirEnv });
 
             // Preflight mode never creates a window; its only output is the exit code: 1 when any
             // issue has severity "fatal", otherwise 0, including when no issues are found.
             if (args.Contains("--preflight-only"))
             {
-                AuditLogger.Info($"preflight.start");
+                AuditLogger.Info("preflight.start");
                 var issues = new List<RepairIssue>();
                 var nullIssue = NullDeviceScanner.Scan(false);
                 if (nullIssue != null) issues.Add(nullIssue);
@@ -66,7 +65,7 @@ namespace WorkBuddyRepair
             }
 
             var context = LoadContext(args);
-            AuditLogger.Info($"helper.context.loaded", new
+            AuditLogger.Info("helper.context.loaded", new
             {
                 issueCount = context.Issues.Length,
                 reason = context.Reason,
@@ -95,7 +94,7 @@ namespace WorkBuddyRepair
             var json = ExtractContextJson(args);
             if (json == null)
             {
-                AuditLogger.Warn($"context.parse", new { reason = "no-context-arg" });
+                AuditLogger.Warn("context.parse", new { reason = "no-context-arg" });
                 return MakeFallback("no-context-arg");
             }
 
@@ -132,7 +131,7 @@ namespace WorkBuddyRepair
                 {
                     try
                     {
-                        return System.IO.File.ReadAllText(args[i + 1]).Trim();
+                        return File.ReadAllText(args[i + 1]).Trim();
                     }
                     catch (Exception ex)
                     {

@@ -26,8 +26,7 @@ namespace WorkBuddyRepair.UI
         {
             foreach (var issue in issues)
             {
-                var row = new IssueRowItem(issue);
-                IssueRowsPanel.Children.Add(row);
+                IssueRowsPanel.Children.Add(new IssueRowItem(issue));
             }
         }
 

@@ -347,7 +347,7 @@ namespace WorkBuddyRepair.UI
                 // reinstall link.
                 Action extraAction = issue.Kind == IssueKind.AsarUnpacked
                     ? () => OnReinstallClick(null, null)
-                    : (Action)null;
+                    : null;
                 IssueListPanel.Children.Add(new IssueCard(issue, extraAction));
                 IssueListPanel.Children.Add(MakeSpacer());
             }
